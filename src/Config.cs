@@ -1,5 +1,5 @@
 using System.Text.Json;
-using J = Updater.Handler._JSON;
+using J = Updater.Config;
 namespace Updater
 {
     /// <summary>

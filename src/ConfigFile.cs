@@ -33,3 +33,16 @@ namespace Updater
         public float A { get; set; }
     }
 }
+namespace Updater
+{
+    /// <summary>
+    /// Units of the download amount and speed; MegaByte is the default.
+    /// </summary>
+    public enum ConfigFileSize
+    {
+        MegaByte,
+        MebiByte,
+        MebiBit,
+        MegaBit
+    }
+}

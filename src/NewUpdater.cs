@@ -42,7 +42,7 @@ namespace Updater
             BackgroundColor = UpdaterTools.ToColor4(cf.Colors.Background);
             var Progress =
             TextureManager.AddTexture(
-           File.OpenRead("/home/devuser/Pictures/Progress.png"),true);
+           Tools.GetResourceStream(System.Reflection.Assembly.GetExecutingAssembly(), "Updater.Resource.Progress.png"),true);
            Controls.Add(
                          TotalProgress = new ProgressBar(Progress)
                                          {
