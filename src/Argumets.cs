@@ -106,9 +106,8 @@ namespace Updater
                     remp.Add("--Version");
                     remp.Add(this.Version);
                 }
-                // args defaults to null, so reading this property before args is set throws a
-                // NullReferenceException.
-                foreach (string arg in args)
+                // args defaults to null, which appends nothing.
+                foreach (string arg in args ?? [])
                 {
                     remp.Add(arg);
                 }

@@ -70,7 +70,7 @@ public class Handler
 			              StartInfo = new ProcessStartInfo
 			                          {
 				                          FileName         = Path.Join(temp, app), WorkingDirectory = temp,
-				                          Arguments        = $"{UpdateArg} '{Directory.GetCurrentDirectory()}'"
+				                          Arguments        = $"{UpdateArg} \"{Directory.GetCurrentDirectory()}\""
 			                          }
 		              };
 
@@ -103,7 +103,7 @@ public class Handler
 		Process.Start(new ProcessStartInfo
 		              {
 			              FileName = Path.Combine(Argumets.LocalDirectory, Argumets.DLL),
-			              Arguments = $"{PostUpdateArg} '{Directory.GetCurrentDirectory()}'",
+			              Arguments = $"{PostUpdateArg} \"{Directory.GetCurrentDirectory()}\"",
 			              WorkingDirectory = Argumets.LocalDirectory,
 			              CreateNoWindow   = true,
 			              UseShellExecute  = true

@@ -141,6 +141,7 @@ namespace Updater
                     $"?directory={Argumets.RemoteDirectory}{Argumets.UriBranch}{Argumets.UriSeflContaind}" +
                     $"{Argumets.UriPlatform}{Argumets.UriVersion}"));
                     TotalProgress.MaxProgressValue = Size;
+                    Total_Downloaded.Text = $"{TotalDownloadAmountNeat(0)} / {TotalDownloadAmountNeat(Size)}";
                     Console.WriteLine(TotalProgress.MaxProgressValue);
                     c = -1;
                     Parallel.ForEach(files.Split('\n'),                                                   new ParallelOptions
@@ -169,11 +170,11 @@ namespace Updater
                                  dir += temp[i] + "/";
                                  if (Argumets.Updater == null)
                                  {
-                                     if (!Directory.Exists(Argumets.LocalDirectory + dir))
-                                         Directory.CreateDirectory(Argumets.LocalDirectory + dir);
+                                     if (!Directory.Exists(Path.Combine(Argumets.LocalDirectory, dir)))
+                                         Directory.CreateDirectory(Path.Combine(Argumets.LocalDirectory, dir));
                                  }
-                                 else if (!Directory.Exists(Argumets.Updater + dir))
-                                     Directory.CreateDirectory(Argumets.Updater + dir);
+                                 else if (!Directory.Exists(Path.Combine(Argumets.Updater, dir)))
+                                     Directory.CreateDirectory(Path.Combine(Argumets.Updater, dir));
                              }
                          }
                          DownloadFile(NextThread(), client, uri, fileUri, temp, file.Replace("/", Handler.Slash)).Wait();
@@ -188,7 +189,7 @@ namespace Updater
                     $"\nERROR:\n'{ex}' FRAM:\n '{frame}'";
                     MessageBox.Show(ex.ToString(), MessageBox.Buttons.Ok);
                     new HttpClient().PostAsync($"https://{Handler.Domain}/Updater/Error/updater",
-                    new StringContent(report));
+                    new StringContent(report)).Wait();
                 }
             }
             catch (Exception er)
@@ -217,6 +218,8 @@ namespace Updater
 	                                           {
 		                                           TotalProgress.ProgressValue +=
 		                                           (ulong)args.BytesReceived - pb.Item1.ProgressValue;
+		                                           Total_Downloaded.Text = Downloaded_Amount_Neat(TotalProgress.ProgressValue,
+		                                           Total_Downloaded.Text);
 		                                           pb.Item1.ProgressValue =
 		                                           (ulong)args.BytesReceived;
 		                                           if (_ran)
