@@ -32,9 +32,6 @@ namespace Updater
         public float B { get; set; }
         public float A { get; set; }
     }
-}
-namespace Updater
-{
     /// <summary>
     /// Units of the download amount and speed; MegaByte is the default.
     /// </summary>

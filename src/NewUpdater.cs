@@ -316,10 +316,11 @@ namespace Updater
             var Form     = cf.Format.DownloadAmount;
             var Form2    = 1024;
             if (Form is ConfigFileSize.MegaByte or ConfigFileSize.MegaBit) Form2 = 1000;
+            var Name     = SizeName(Number, Form);
+            if (Form is ConfigFileSize.MebiBit or ConfigFileSize.MegaBit) Number *= 8;
             Run      = Number / Form2 >= 1 ? Number / Math.Pow(Form2, 2) >= 1 ? Number / Math.Pow(Form2, 3) >= 1 ? 3:
             2 : 1 : 0;
-            if (Form is ConfigFileSize.MebiBit or ConfigFileSize.MegaBit) Number *= 8;
-            var NewText  = Math.Round(Number / Math.Pow(Form2, Run), 2, MidpointRounding.ToEven) + SizeName(Number, Form);
+            var NewText  = Math.Round(Number / Math.Pow(Form2, Run), 2, MidpointRounding.ToEven) + Name;
             return NewText;
         }
 

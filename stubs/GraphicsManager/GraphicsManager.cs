@@ -47,7 +47,6 @@ namespace GraphicsManager.Enums
 {
     public enum TextureDisplay
     {
-        Clamped,
         PercentageAlpha
     }
 }

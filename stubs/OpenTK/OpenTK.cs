@@ -32,9 +32,7 @@ namespace OpenTK.Windowing.Common
 {
     public enum WindowBorder
     {
-        Resizable,
-        Fixed,
-        Hidden
+        Fixed
     }
 }
 
