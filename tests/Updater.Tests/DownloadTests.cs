@@ -1,4 +1,3 @@
-using System.Text;
 using GraphicsManager.Objects;
 using OpenTK.Mathematics;
 using OpenTK.Windowing.Desktop;

@@ -30,12 +30,11 @@ public sealed class ServedFolder : IDisposable
 	}
 
 	/// <summary>Writes a file below the served folder.</summary>
-	public string Add(string relative, byte[] content)
+	public void Add(string relative, byte[] content)
 	{
 		var path = Path.Combine(Dir, relative);
 		Directory.CreateDirectory(Path.GetDirectoryName(path));
 		File.WriteAllBytes(path, content);
-		return path;
 	}
 
 	/// <summary>Runs the built updater as a user does, with HOME at <paramref name="home"/>; returns what it printed.</summary>
