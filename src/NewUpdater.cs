@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.Net;
 using System.Net.Http;
 using GraphicsManager;
@@ -40,9 +41,10 @@ namespace Updater
             Argumets = args;
             var pixelheight = UpdaterTools.Scale(cf, 15);
             BackgroundColor = UpdaterTools.ToColor4(cf.Colors.Background);
+            using var ProgressImage =
+            Tools.GetResourceStream(System.Reflection.Assembly.GetExecutingAssembly(), "Updater.Resource.Progress.png");
             var Progress =
-            TextureManager.AddTexture(
-           Tools.GetResourceStream(System.Reflection.Assembly.GetExecutingAssembly(), "Updater.Resource.Progress.png"),true);
+            TextureManager.AddTexture(ProgressImage, true);
            Controls.Add(
                          TotalProgress = new ProgressBar(Progress)
                                          {
@@ -157,10 +159,10 @@ namespace Updater
                              file.Replace("/", Handler.Slash))) return;
                          var uri =
                          $"https://{Handler.Domain}/Updater/GetFileSize?directory={Argumets.RemoteDirectory}{Argumets.UriBranch}" +
-                         $"{Argumets.UriVersion}{Argumets.UriSeflContaind}{Argumets.UriPlatform}&file={file}";
+                         $"{Argumets.UriVersion}{Argumets.UriSeflContaind}{Argumets.UriPlatform}&file={Uri.EscapeDataString(file)}";
                          var fileUri = new Uri(
                          $"https://{Handler.Domain}/Updater/GetFile?directory={Argumets.RemoteDirectory}{Argumets.UriBranch}" +
-                         $"{Argumets.UriVersion}{Argumets.UriSeflContaind}{Argumets.UriPlatform}&file={file}");
+                         $"{Argumets.UriVersion}{Argumets.UriSeflContaind}{Argumets.UriPlatform}&file={Uri.EscapeDataString(file)}");
                          var temp = file.Split('/');
                          if (file.Contains('/'))
                          {
@@ -188,7 +190,8 @@ namespace Updater
                     string report = $"Error in Updater.exe in function Download_DoWork on line '{line}' through error '{ex.Message}'"+
                     $"\nERROR:\n'{ex}' FRAM:\n '{frame}'";
                     MessageBox.Show(ex.ToString(), MessageBox.Buttons.Ok);
-                    new HttpClient().PostAsync($"https://{Handler.Domain}/Updater/Error/updater",
+                    using var Reporter = new HttpClient();
+                    Reporter.PostAsync($"https://{Handler.Domain}/Updater/Error/updater",
                     new StringContent(report)).Wait();
                 }
             }
@@ -200,9 +203,12 @@ namespace Updater
 
             Tuple<ProgressBar, Label> NextThread()
             {
-                c++;
-                if (c == ProgressThreads.Count) c = 0;
-                return ProgressThreads[c];
+                lock (ProgressThreads)
+                {
+                    c++;
+                    if (c == ProgressThreads.Count) c = 0;
+                    return ProgressThreads[c];
+                }
             }
         }
 
@@ -216,12 +222,15 @@ namespace Updater
 	            pb.Item1.ProgressValue    = 0;
 	            web.DownloadProgressChanged += (sender, args) =>
 	                                           {
-		                                           TotalProgress.ProgressValue +=
-		                                           (ulong)args.BytesReceived - pb.Item1.ProgressValue;
-		                                           Total_Downloaded.Text = Downloaded_Amount_Neat(TotalProgress.ProgressValue,
-		                                           Total_Downloaded.Text);
-		                                           pb.Item1.ProgressValue =
-		                                           (ulong)args.BytesReceived;
+		                                           lock (TotalProgress)
+		                                           {
+			                                           TotalProgress.ProgressValue +=
+			                                           (ulong)args.BytesReceived - pb.Item1.ProgressValue;
+			                                           Total_Downloaded.Text = Downloaded_Amount_Neat(TotalProgress.ProgressValue,
+			                                           Total_Downloaded.Text);
+			                                           pb.Item1.ProgressValue =
+			                                           (ulong)args.BytesReceived;
+		                                           }
 		                                           if (_ran)
 		                                           {
 			                                           _ran = false;
@@ -258,6 +267,7 @@ namespace Updater
 
         private void Download_RunWorkerCompleted(object? sender, RunWorkerCompletedEventArgs e)
         {
+            Speed.Dispose();
             try
             {
                 Close();
@@ -283,11 +293,12 @@ namespace Updater
             var Run = Number / Runs >= 1 ? Number / Math.Pow(Runs, 2) >= 1 ? Number / Math.Pow(Runs, 3) >= 1 ? 3 : 2 :
             1 : 0;
             Number = Math.Round(Number / Math.Pow(Runs, Run), 2, MidpointRounding.ToEven);
-            if (!Number.ToString().Contains('.')) return Number + ".00" + Name + "/s";
-            if (Number.ToString().Remove(0, Number.ToString().IndexOf('.')).Length == 1)
-                return Number + "0" + Name + "/s";
+            var Text = Number.ToString(CultureInfo.InvariantCulture);
+            if (!Text.Contains('.')) return Text + ".00" + Name + "/s";
+            if (Text.Remove(0, Text.IndexOf('.')).Length == 2)
+                return Text + "0" + Name + "/s";
 
-            return Number + Name + "/s";
+            return Text + Name + "/s";
         }
 
         private string Downloaded_Amount_Neat(double Number, string Old_Text)
@@ -303,10 +314,11 @@ namespace Updater
             Number = Math.Round(Number / Math.Pow(Runs, Run), 2, MidpointRounding.ToEven);
             if (Mode is ConfigFileSize.MebiBit or ConfigFileSize.MegaBit) Number *= 8;
             var NewText = Old_Text.Remove(0, Old_Text.IndexOf(' '));
-            if (!Number.ToString().Contains('.')) NewText = Number + ".00" +  Name + NewText;
-            else if (Number.ToString().Remove(0, Number.ToString().IndexOf('.')).Length == 1)
-                NewText = Number + "0" +  Name + NewText;
-            else NewText = Number + Name + NewText;
+            var Text = Number.ToString(CultureInfo.InvariantCulture);
+            if (!Text.Contains('.')) NewText = Text + ".00" +  Name + NewText;
+            else if (Text.Remove(0, Text.IndexOf('.')).Length == 2)
+                NewText = Text + "0" +  Name + NewText;
+            else NewText = Text + Name + NewText;
             return NewText;
         }
 
@@ -320,7 +332,8 @@ namespace Updater
             if (Form is ConfigFileSize.MebiBit or ConfigFileSize.MegaBit) Number *= 8;
             Run      = Number / Form2 >= 1 ? Number / Math.Pow(Form2, 2) >= 1 ? Number / Math.Pow(Form2, 3) >= 1 ? 3:
             2 : 1 : 0;
-            var NewText  = Math.Round(Number / Math.Pow(Form2, Run), 2, MidpointRounding.ToEven) + Name;
+            var NewText  = Math.Round(Number / Math.Pow(Form2, Run), 2, MidpointRounding.ToEven)
+                           .ToString(CultureInfo.InvariantCulture) + Name;
             return NewText;
         }
 
