@@ -1,19 +1,18 @@
 using System.Text.Json;
-using J = Updater.Config;
 namespace Updater
 {
     /// <summary>
     /// Settings from file in Application Data <br/>
-    /// <see cref="J.getfile"/>
+    /// <see cref="GetFile"/>
     /// </summary>
-    /// <remarks>Don't modifi in app. If error file will regredet <see cref="J.makefile()"/></remarks>
+    /// <remarks>Don't modifi in app. If error file will regredet <see cref="MakeFile()"/></remarks>
     public class Config
     {
         /// <summary>
         /// Creat default file to config
         /// </summary>
         /// <returns>Saved data in memmory if no file.</returns>
-        /// <remarks>Don't modifi in app. If error file will regredet <see cref="J.makefile()"/></remarks>
+        /// <remarks>Don't modifi in app. If error file will regredet <see cref="MakeFile()"/></remarks>
         public static ConfigFile? MakeFile()
         {
             // Writes defaults only when no file exists. It returns null when a file is already
@@ -81,7 +80,7 @@ namespace Updater
         /// Gets setup in string format.
         /// </summary>
         /// <returns>Config.</returns>
-        /// <remarks>Don't modifi in app. If error file will regredet <see cref="J.makefile()"/></remarks>
+        /// <remarks>Don't modifi in app. If error file will regredet <see cref="MakeFile()"/></remarks>
         public static string GetFile()
         {
             // This ensures a file exists before reading. An existing file is read unchanged, even
@@ -92,8 +91,8 @@ namespace Updater
         /// <summary>
         /// Deserialize + regredet file is error. From <see cref="GetFile"/>
         /// </summary>
-        /// <returns>Deserialized json<see cref="Handler._JSON.configfile"/>.</returns>
-        /// <remarks>Don't modifi in app. If error file will regredet <see cref="J.makefile()"/></remarks>
+        /// <returns>Deserialized json<see cref="ConfigFile"/>.</returns>
+        /// <remarks>Don't modifi in app. If error file will regredet <see cref="MakeFile()"/></remarks>
         public static ConfigFile? GetConfig()
         {
             try
