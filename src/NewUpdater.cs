@@ -116,7 +116,7 @@ namespace Updater
         {
 	        var currentDownBytes = this.last > this.TotalProgress.ProgressValue ? 0 : this.TotalProgress.ProgressValue - this.last;
 	        last = this.TotalProgress.ProgressValue;
-	        speeds.Add((double)(currentDownBytes * 2));
+	        speeds.Add(currentDownBytes * 2);
 	        if (speeds.Count > 25) speeds.RemoveAt(0);
 	        if (Transfer_Speed != null && speeds.Average() != 0)
 		        Transfer_Speed.Text = Download_Speed_Neat(speeds.Average());
@@ -186,7 +186,7 @@ namespace Updater
                 {
 	                StackFrame? frame = new StackTrace(ex, true).GetFrame(0);
 	                if (frame == null) return;
-		            int? line        = frame.GetFileLineNumber();
+		            var line         = frame.GetFileLineNumber();
                     string report = $"Error in Updater.exe in function Download_DoWork on line '{line}' through error '{ex.Message}'"+
                     $"\nERROR:\n'{ex}' FRAM:\n '{frame}'";
                     MessageBox.Show(ex.ToString(), MessageBox.Buttons.Ok);
@@ -324,17 +324,15 @@ namespace Updater
 
         private string TotalDownloadAmountNeat(double Number)
         {
-            int Run;
-            var Form     = cf.Format.DownloadAmount;
-            var Form2    = 1024;
-            if (Form is ConfigFileSize.MegaByte or ConfigFileSize.MegaBit) Form2 = 1000;
-            var Name     = SizeName(Number, Form);
-            if (Form is ConfigFileSize.MebiBit or ConfigFileSize.MegaBit) Number *= 8;
-            Run      = Number / Form2 >= 1 ? Number / Math.Pow(Form2, 2) >= 1 ? Number / Math.Pow(Form2, 3) >= 1 ? 3:
+            var Mode     = cf.Format.DownloadAmount;
+            var Runs     = 1024;
+            if (Mode is ConfigFileSize.MegaByte or ConfigFileSize.MegaBit) Runs = 1000;
+            var Name     = SizeName(Number, Mode);
+            if (Mode is ConfigFileSize.MebiBit or ConfigFileSize.MegaBit) Number *= 8;
+            var Run  = Number / Runs >= 1 ? Number / Math.Pow(Runs, 2) >= 1 ? Number / Math.Pow(Runs, 3) >= 1 ? 3:
             2 : 1 : 0;
-            var NewText  = Math.Round(Number / Math.Pow(Form2, Run), 2, MidpointRounding.ToEven)
-                           .ToString(CultureInfo.InvariantCulture) + Name;
-            return NewText;
+            return Math.Round(Number / Math.Pow(Runs, Run), 2, MidpointRounding.ToEven)
+                   .ToString(CultureInfo.InvariantCulture) + Name;
         }
 
         private static string SizeName(double Number, ConfigFileSize format)
