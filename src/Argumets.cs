@@ -70,49 +70,49 @@ namespace Updater
             // is left out along with its flag. Entries from args are appended last, unchanged.
             get
             {
-                List<string> remp = new List<string>();
+                List<string> raw = new List<string>();
                 if (goodarg(this.Updater))
                 {
-                    remp.Add("--Updater");
-                    remp.Add(this.Updater);
+                    raw.Add("--Updater");
+                    raw.Add(this.Updater);
                 }
                 if (goodarg(this.Process))
                 {
-                    remp.Add("--Process");
-                    remp.Add(this.Process);
+                    raw.Add("--Process");
+                    raw.Add(this.Process);
                 }
                 if (goodarg(this.Branch))
                 {
-                    remp.Add("--Branch");
-                    remp.Add(this.Branch);
+                    raw.Add("--Branch");
+                    raw.Add(this.Branch);
                 }
                 if (goodarg(this.RemoteDirectory))
                 {
-                    remp.Add("--RemoteDirectory");
-                    remp.Add(this.RemoteDirectory);
+                    raw.Add("--RemoteDirectory");
+                    raw.Add(this.RemoteDirectory);
                 }
                 if (goodarg(this.LocalDirectory))
                 {
-                    remp.Add("--LocalDirectory");
-                    remp.Add(this.LocalDirectory);
+                    raw.Add("--LocalDirectory");
+                    raw.Add(this.LocalDirectory);
                 }
                 if (goodarg(this.DLL))
                 {
-                    remp.Add("--DLL");
-                    remp.Add(this.DLL);
+                    raw.Add("--DLL");
+                    raw.Add(this.DLL);
                 }
                 if (goodarg(this.Version))
                 {
-                    remp.Add("--Version");
-                    remp.Add(this.Version);
+                    raw.Add("--Version");
+                    raw.Add(this.Version);
                 }
                 // args defaults to null, which appends nothing.
                 foreach (string arg in args ?? [])
                 {
-                    remp.Add(arg);
+                    raw.Add(arg);
                 }
 
-                return remp.AsReadOnly();
+                return raw.AsReadOnly();
             }
         }
 

@@ -163,13 +163,13 @@ namespace Updater
                          var fileUri = new Uri(
                          $"https://{Handler.Domain}/Updater/GetFile?directory={Argumets.RemoteDirectory}{Argumets.UriBranch}" +
                          $"{Argumets.UriVersion}{Argumets.UriSeflContaind}{Argumets.UriPlatform}&file={Uri.EscapeDataString(file)}");
-                         var temp = file.Split('/');
+                         var pathParts = file.Split('/');
                          if (file.Contains('/'))
                          {
                              var dir = "";
-                             for (var i = 0; i < temp.Length - 1; i++)
+                             for (var i = 0; i < pathParts.Length - 1; i++)
                              {
-                                 dir += temp[i] + "/";
+                                 dir += pathParts[i] + "/";
                                  if (Argumets.Updater == null)
                                  {
                                      if (!Directory.Exists(Path.Combine(Argumets.LocalDirectory, dir)))
@@ -179,7 +179,7 @@ namespace Updater
                                      Directory.CreateDirectory(Path.Combine(Argumets.Updater, dir));
                              }
                          }
-                         DownloadFile(NextThread(), client, uri, fileUri, temp, file.Replace("/", Handler.Slash)).Wait();
+                         DownloadFile(NextThread(), client, uri, fileUri, pathParts, file.Replace("/", Handler.Slash)).Wait();
                      });
                 }
                 catch (Exception ex)
@@ -212,7 +212,7 @@ namespace Updater
             }
         }
 
-        private Task DownloadFile(Tuple<ProgressBar, Label> pb, WebClient web, string uri, Uri fileUri, string[] temp,
+        private Task DownloadFile(Tuple<ProgressBar, Label> pb, WebClient web, string uri, Uri fileUri, string[] pathParts,
         string file)
         {
 	        while (!web.IsBusy)
@@ -237,7 +237,7 @@ namespace Updater
 			                                           Invoke(() => _ran = true);
 		                                           }
 	            };
-	        var processMessage = $"Downloading {temp[temp.Length - 1]}";
+	        var processMessage = $"Downloading {pathParts[pathParts.Length - 1]}";
             ChangeProcessText(processMessage);
             try
             {
